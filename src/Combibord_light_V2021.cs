@@ -52,12 +52,6 @@ namespace Subassembly
                     compileloadProxy = true;
                 }
             }
-            else
-            {
-                // With a proxy present but no template, nothing is loaded; the method fields stay
-                // null and every API call below will throw a NullReferenceException.
-                return;
-            }
 
             if (compileloadProxy)
             {
