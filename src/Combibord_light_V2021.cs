@@ -5,6 +5,7 @@ using System.IO;
 using Microsoft.CSharp;
 using System.CodeDom.Compiler;
 using System.CodeDom;
+using System.Linq;
 namespace Subassembly
 {
     internal class Combibord_light_V2021
@@ -85,8 +86,8 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, type lookup or creation failure is swallowed here, leaving the fields
-            // null; the constructor then still completes instead of failing the type.
+            // Any load, type lookup or creation failure escapes the static constructor with its
+            // cause, as a failed compile does.
             try
             {
                 System.Reflection.Assembly proxyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
@@ -101,9 +102,9 @@ namespace Subassembly
                 // from the proxy type leaves its field null without an exception.
                 _subassemblyProxy = Activator.CreateInstance(mytype);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                throw new ApplicationException("Failed to load the proxy " + dllFile + "!", e);
             }
         }
 
@@ -121,7 +122,7 @@ namespace Subassembly
                 {
                     // This exception escapes the static constructor, so the class becomes unusable
                     // for the rest of the process.
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
                 }
             }
             finally

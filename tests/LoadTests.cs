@@ -67,7 +67,17 @@ public class LoadTests : IDisposable
         Assert.Equal(1, exitCode);
         Assert.StartsWith("Draw failed: System.ApplicationException: Failed to compile assembly from source!", output);
         Assert.Contains("\nGetLogicalNames failed: System.ApplicationException: Failed to compile assembly from source!", output);
+        Assert.Contains(": error CS", output);
         Assert.False(File.Exists(ProxyFile));
+    }
+
+    [Fact]
+    public void ProxyWithoutItsTypeFailsCallsWithTheCause()
+    {
+        File.WriteAllText(Template, File.ReadAllText(Template).Replace("namespace Autodesk.SubassemblyComposer.CivilRuntime", "namespace Other"));
+        var (exitCode, output) = Run("Draw");
+        Assert.Equal(1, exitCode);
+        Assert.StartsWith("Draw failed: System.TypeLoadException: ", output);
     }
 
     [Fact]
