@@ -37,10 +37,10 @@ namespace Subassembly
             // library.
             string compilerTemplateFolder = Path.GetDirectoryName(Application.ExecutablePath);
             string compilerTemplateFile = Path.Combine(compilerTemplateFolder, "ProxyDllTemplate.tpl");
-            bool compileloadProxy = false;
+            bool compileProxy = false;
             if (!File.Exists(proxyDllFile))
             {
-                compileloadProxy = true;
+                compileProxy = true;
             }
             else if (File.Exists(compilerTemplateFile))
             {
@@ -50,11 +50,11 @@ namespace Subassembly
                 // recompile on the next load.
                 if (proxyDllDate < compilerTemplateDate)
                 {
-                    compileloadProxy = true;
+                    compileProxy = true;
                 }
             }
 
-            if (compileloadProxy)
+            if (compileProxy)
             {
                 //read template code
                 string templateCode = File.ReadAllText(compilerTemplateFile);
@@ -92,15 +92,15 @@ namespace Subassembly
             {
                 System.Reflection.Assembly proxyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
                 //Type is assembly specific
-                Type mytype = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime."+"Combibord_light_V2021", true);
+                Type proxyType = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime."+"Combibord_light_V2021", true);
 
-                _DrawMethod = mytype.GetMethod("Draw");
-                _GetLogicalNamesMethod = mytype.GetMethod("GetLogicalNames");
-                _GetInputParametersMethod = mytype.GetMethod("GetInputParameters");
-                _GetOutputParametersMethod = mytype.GetMethod("GetOutputParameters");
+                _DrawMethod = proxyType.GetMethod("Draw");
+                _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
+                _GetInputParametersMethod = proxyType.GetMethod("GetInputParameters");
+                _GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
                 // Only the proxy instance is assigned after all four lookups, but a method missing
                 // from the proxy type leaves its field null without an exception.
-                _subassemblyProxy = Activator.CreateInstance(mytype);
+                _subassemblyProxy = Activator.CreateInstance(proxyType);
             }
             catch (Exception e)
             {
