@@ -60,10 +60,9 @@ namespace Subassembly
                 string templateCode = File.ReadAllText(compilerTemplateFile);
                 //update template code
                 string subassemblyClassName = "Combibord_light_V2021";
-                string proxyClassName = subassemblyClassName;
                 string mainFileName = "2507d58bc3594227bfaba7f348fc3683";
                 // Each placeholder is replaced wherever it occurs in the template.
-                string sourceCodes = templateCode.Replace("%SubassemblyClassName_Proxy%", proxyClassName).Replace("%XamlFileName_Proxy%", mainFileName).Replace("%Version_Proxy%","13.0.1361.0");
+                string sourceCodes = templateCode.Replace("%SubassemblyClassName_Proxy%", subassemblyClassName).Replace("%XamlFileName_Proxy%", mainFileName).Replace("%Version_Proxy%","13.0.1361.0");
                 //code dependant assemblies
                 string formsDll = "System.Windows.Forms.dll";
                 string cSharpDll = "Microsoft.CSharp.dll";
@@ -92,7 +91,7 @@ namespace Subassembly
             {
                 System.Reflection.Assembly proxyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
                 //Type is assembly specific
-                Type proxyType = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime."+"Combibord_light_V2021", true);
+                Type proxyType = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Combibord_light_V2021", true);
 
                 _DrawMethod = proxyType.GetMethod("Draw");
                 _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
